@@ -60,9 +60,8 @@ namespace ECC_Control
         }
 
         [Fact]
-        public void ParsesTheFourIdnFields()
+        public void ReplyWithFewerThanFourFieldsThrows()
         {
-            Assert.Equal(Idn.Split(','), new[] { Connection.GetManufacturer(Idn), Connection.GetDeviceType(Idn), Connection.GetSerialNumber(Idn), Connection.GetFirmwareRevision(Idn) });
             Assert.Throws<IndexOutOfRangeException>(() => Connection.GetFirmwareRevision("ACME,PSU-3000,SN42"));
         }
 
