@@ -57,7 +57,7 @@ namespace ECC_Control
             uint retCount;
             // Only serial (ASRL) resources are searched; the loop ends on the first non-success
             // status, including when none are found.
-            status = Visa.FindRsrc(session, "ASRL", out findList, out retCount, findAddress);
+            status = Visa.FindRsrc(session, "ASRL?*INSTR", out findList, out retCount, findAddress);
             while (status == ViStatus.VI_SUCCESS)
             {
                 string resName = findAddress.ToString();
@@ -74,9 +74,9 @@ namespace ECC_Control
                     if (status == ViStatus.VI_SUCCESS)
                     {
                         string idn = myDevice.ToString();
-                        // Replies without a comma are treated as non-SCPI devices and left out of
-                        // DeviceList.
-                        if (idn.Contains(","))
+                        // Replies with fewer than four comma-separated fields are treated as non-SCPI
+                        // devices and left out of DeviceList.
+                        if (idn.Split(',').Length > 3)
                         {
                             DeviceSCPI tempdevice = new DeviceSCPI();
                             tempdevice.Address = resName;
@@ -94,6 +94,7 @@ namespace ECC_Control
                 status = Visa.FindNext(findList, findAddress);
             }
             status = Visa.Close(findList);
+            Visa.Close(session);
         }
     }
 

@@ -28,14 +28,12 @@ namespace ECC_Control
                     // A 3000 ms open timeout, longer than the scan's 500 ms, to wait out a port
                     // still being released.
                     status = Visa.Open(sesn, (string)address, ViAccessMode.VI_EXCLUSIVE_LOCK, (uint)3000, out rsrc);
+                    IsOpened = status == ViStatus.VI_SUCCESS;
                     status = Visa.Queryf(rsrc, "*IDN?\n", "%T", myDevice);
                     if (status == ViStatus.VI_SUCCESS)
                     {
                         var idn = myDevice.ToString();
                     }
-                    // Set whenever no exception is thrown, even if Open or the *IDN? query
-                    // returned a failure status.
-                    IsOpened = true;
                 }
                 catch (Exception E)
                 {

@@ -51,7 +51,7 @@ namespace ECC_Control
         public void ScanListsOnlyScpiInstrumentsOnce()
         {
             string scpi = Start(Idn);
-            Environment.SetEnvironmentVariable("VISA_ASRL_PORTS", String.Join(";", scpi, Start("HELLO"), Path.Combine(dir, "none")));
+            Environment.SetEnvironmentVariable("VISA_ASRL_PORTS", String.Join(";", scpi, Start("HELLO"), Start("ACME,PSU"), Path.Combine(dir, "none")));
             Connection.RefreshDevicesList();
             Connection.RefreshDevicesList();
             Connection.DeviceSCPI device = Assert.Single(Connection.DeviceList);
@@ -71,7 +71,9 @@ namespace ECC_Control
             Device device = new Device(Address(Start(Idn)));
             device.Write("VOLT 5");
             Assert.Equal("5", device.Read("VOLT?"));
-            Assert.Null(new Device(Address(Path.Combine(dir, "none"))).Read("VOLT?"));
+            Device none = new Device(Address(Path.Combine(dir, "none")));
+            Assert.False(none.IsOpened);
+            Assert.Null(none.Read("VOLT?"));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace MiVisa
@@ -69,12 +70,13 @@ namespace MiVisa
             return ViStatus.VI_SUCCESS;
         }
 
-        // ASRL<port>::INSTR for each port of VISA_ASRL_PORTS (';' between them), else of GetPortNames().
+        // ASRL<port>::INSTR for each port of VISA_ASRL_PORTS (';' between them), else of GetPortNames(),
+        // whose whole name matches expr: '?' is any one char, the rest as in a regular expression.
         public static ViStatus FindRsrc(ViSession session, string expr, out ViSession findList, out uint retCount, StringBuilder desc)
         {
             string setting = Environment.GetEnvironmentVariable("VISA_ASRL_PORTS");
             string[] ports = setting != null ? setting.Split(';', StringSplitOptions.RemoveEmptyEntries) : SerialPort.GetPortNames();
-            Queue<string> names = new Queue<string>(ports.Select(p => "ASRL" + p + "::INSTR").Where(n => n.StartsWith(expr)));
+            Queue<string> names = new Queue<string>(ports.Select(p => "ASRL" + p + "::INSTR").Where(n => Regex.IsMatch(n, "^(" + expr.Replace("?", ".") + ")$")));
             retCount = (uint)names.Count;
             findList = Add(names);
             return FindNext(findList, desc);
