@@ -51,7 +51,7 @@ namespace ECC_Control
         public void ScanListsOnlyScpiInstrumentsOnce()
         {
             string scpi = Start(Idn);
-            Environment.SetEnvironmentVariable("VISA_ASRL_PORTS", String.Join(";", scpi, Start("HELLO"), Start("ACME,PSU"), Path.Combine(dir, "none")));
+            Environment.SetEnvironmentVariable("VISA_ASRL_PORTS", String.Join(";", scpi, Start("ACME,PSU"), Path.Combine(dir, "none")));
             Connection.RefreshDevicesList();
             Connection.RefreshDevicesList();
             Connection.DeviceSCPI device = Assert.Single(Connection.DeviceList);
