@@ -65,11 +65,11 @@ namespace ECC_Control
                 StringBuilder myDevice = new StringBuilder(100);
                 // Exclusive lock with a 500 ms open timeout, so a port held by another session is
                 // skipped rather than waited on.
-                status = Visa.Open(session, resName, ViAccessMode.VI_EXCLUSIVE_LOCK, (uint)500, out rsrc);
+                status = Visa.Open(session, resName, ViAccessMode.VI_EXCLUSIVE_LOCK, 500, out rsrc);
                 if (status == ViStatus.VI_SUCCESS)
                 {
                     // Short 200 ms I/O timeout keeps a silent port from stalling the whole scan.
-                    Visa.SetAttribute(rsrc, ViAttr.VI_ATTR_TMO_VALUE, (int)200);
+                    Visa.SetAttribute(rsrc, ViAttr.VI_ATTR_TMO_VALUE, 200);
                     status = Visa.Queryf(rsrc, "*IDN?\n", "%T", myDevice);
                     if (status == ViStatus.VI_SUCCESS)
                     {

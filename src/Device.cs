@@ -27,7 +27,7 @@ namespace ECC_Control
                     status = Visa.GetDefaultRM(out sesn);
                     // A 3000 ms open timeout, longer than the scan's 500 ms, to wait out a port
                     // still being released.
-                    status = Visa.Open(sesn, (string)address, ViAccessMode.VI_EXCLUSIVE_LOCK, (uint)3000, out rsrc);
+                    status = Visa.Open(sesn, address, ViAccessMode.VI_EXCLUSIVE_LOCK, 3000, out rsrc);
                     IsOpened = status == ViStatus.VI_SUCCESS;
                     status = Visa.Queryf(rsrc, "*IDN?\n", "%T", myDevice);
                     if (status == ViStatus.VI_SUCCESS)
