@@ -62,7 +62,7 @@ namespace ECC_Control
             {
                 string resName = findAddress.ToString();
                 Console.WriteLine("find address - " + resName);
-                StringBuilder myDevice = new StringBuilder(100);
+                StringBuilder reply = new StringBuilder(100);
                 // Exclusive lock with a 500 ms open timeout, so a port held by another session is
                 // skipped rather than waited on.
                 status = Visa.Open(session, resName, ViAccessMode.VI_EXCLUSIVE_LOCK, 500, out rsrc);
@@ -70,10 +70,10 @@ namespace ECC_Control
                 {
                     // Short 200 ms I/O timeout keeps a silent port from stalling the whole scan.
                     Visa.SetAttribute(rsrc, ViAttr.VI_ATTR_TMO_VALUE, 200);
-                    status = Visa.Queryf(rsrc, "*IDN?\n", "%T", myDevice);
+                    status = Visa.Queryf(rsrc, "*IDN?\n", "%T", reply);
                     if (status == ViStatus.VI_SUCCESS)
                     {
-                        string idn = myDevice.ToString();
+                        string idn = reply.ToString();
                         // Replies with fewer than four comma-separated fields are treated as non-SCPI
                         // devices and left out of DeviceList.
                         if (idn.Split(',').Length > 3)

@@ -13,7 +13,7 @@ namespace ECC_Control
  
         private static object WriteLock = new object();
 
-        ViSession rsrc, sesn;
+        ViSession rsrc, session;
         ViStatus status;
 
         public Device(String address)
@@ -23,16 +23,16 @@ namespace ECC_Control
             {
                 try
                 {
-                    StringBuilder myDevice = new StringBuilder(100);
-                    status = Visa.GetDefaultRM(out sesn);
+                    StringBuilder reply = new StringBuilder(100);
+                    status = Visa.GetDefaultRM(out session);
                     // A 3000 ms open timeout, longer than the scan's 500 ms, to wait out a port
                     // still being released.
-                    status = Visa.Open(sesn, address, ViAccessMode.VI_EXCLUSIVE_LOCK, 3000, out rsrc);
+                    status = Visa.Open(session, address, ViAccessMode.VI_EXCLUSIVE_LOCK, 3000, out rsrc);
                     IsOpened = status == ViStatus.VI_SUCCESS;
-                    status = Visa.Queryf(rsrc, "*IDN?\n", "%T", myDevice);
+                    status = Visa.Queryf(rsrc, "*IDN?\n", "%T", reply);
                     if (status == ViStatus.VI_SUCCESS)
                     {
-                        var idn = myDevice.ToString();
+                        var idn = reply.ToString();
                     }
                 }
                 catch (Exception E)
@@ -52,7 +52,7 @@ namespace ECC_Control
             {
                 Console.WriteLine("Port closed");
                 Visa.Close(rsrc);
-                Visa.Close(sesn);
+                Visa.Close(session);
                 IsOpened = false;
             }
         }
@@ -63,12 +63,12 @@ namespace ECC_Control
             string msg = null;
             try
             {
-                StringBuilder myDevice = new StringBuilder(100);
+                StringBuilder reply = new StringBuilder(100);
                 // A newline terminator is appended; the reply is read as a full line, and null is
                 // returned on any failure.
-                status = Visa.Queryf(rsrc, s+"\n", "%T", myDevice);
+                status = Visa.Queryf(rsrc, s+"\n", "%T", reply);
                 if (status == ViStatus.VI_SUCCESS)
-                    msg = myDevice.ToString();
+                    msg = reply.ToString();
             }
             catch (Exception E)
             {
