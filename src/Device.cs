@@ -30,10 +30,6 @@ namespace ECC_Control
                     status = Visa.Open(session, address, ViAccessMode.VI_EXCLUSIVE_LOCK, 3000, out rsrc);
                     IsOpened = status == ViStatus.VI_SUCCESS;
                     status = Visa.Queryf(rsrc, "*IDN?\n", "%T", reply);
-                    if (status == ViStatus.VI_SUCCESS)
-                    {
-                        var idn = reply.ToString();
-                    }
                 }
                 catch (Exception E)
                 {
